@@ -83,9 +83,10 @@ namespace CyteRa
                 Properties.Settings.Default.FirstRun = false;
                 Properties.Settings.Default.Save();
 
+                string installationFolder = Properties.Settings.Default.InstallationFolder;
                 if (!CheckInstallation())
                 {
-                    string msgNotFound = string.Format(Properties.Resources.INVALIDINSTALLATIONSTRUCTURE, Properties.Settings.Default.InstallationFolder, Environment.NewLine);
+                    string msgNotFound = string.Format(Properties.Resources.INVALIDINSTALLATIONSTRUCTURE, installationFolder, Environment.NewLine);
                     MessageBox.Show(msgNotFound);
                     Application.Exit();
                 }
@@ -108,9 +109,10 @@ namespace CyteRa
             }
             else
             {
+                string installationFolder = Properties.Settings.Default.InstallationFolder;
                 if (!CheckInstallation())
                 {
-                    string msgNotFound = string.Format(Properties.Resources.INVALIDINSTALLATIONSTRUCTURE, Properties.Settings.Default.InstallationFolder, Environment.NewLine);
+                    string msgNotFound = string.Format(Properties.Resources.INVALIDINSTALLATIONSTRUCTURE, installationFolder, Environment.NewLine);
                     MessageBox.Show(msgNotFound);
                     Application.Exit();
                 }
