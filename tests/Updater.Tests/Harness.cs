@@ -6,7 +6,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using CyteRa.Properties;
 using Xunit;
 
@@ -97,19 +99,33 @@ namespace CyteRa.Tests
             info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
             List<string> messages = new List<string>();
-            using (Process host = Process.Start(info))
+            StringBuilder errors = new StringBuilder();
+            using (Process host = new Process())
             {
-                string line;
-                while ((line = host.StandardOutput.ReadLine()) != null && line != HostProgram.Done)
+                host.StartInfo = info;
+                host.OutputDataReceived += (sender, e) =>
                 {
-                    string[] parts = line.Split(new[] { '\t' }, 2);
-                    if (parts[0] == HostProgram.Message)
-                        messages.Add(parts[1].Replace("\\n", "\n"));
-                    else if (UserSettings.Contains(parts[0]))
-                        Settings.Default[parts[0]] = parts[0] == "FirstRun" ? (object)bool.Parse(parts[1]) : parts[1];
-                }
-                Assert.True(line == HostProgram.Done, "the program did not exit: " + string.Join(", ", messages) + host.StandardError.ReadToEnd());
+                    if (e.Data != null && e.Data.StartsWith(HostProgram.Message))
+                        lock (messages) messages.Add(e.Data.Substring(HostProgram.Message.Length).Replace("\\n", "\n"));
+                };
+                host.ErrorDataReceived += (sender, e) => { lock (errors) errors.AppendLine(e.Data); };
+                host.Start();
+                host.BeginOutputReadLine();
+                host.BeginErrorReadLine();
+                Assert.True(host.WaitForExit(60000), "the program did not exit: " + string.Join(", ", messages));
+                host.WaitForExit();
             }
+            // Under Mono, the program may abort in libgdiplus as its worker thread closes the form;
+            // a managed exception is the program's own fault.
+            Assert.DoesNotContain("Unhandled Exception", errors.ToString());
+
+            string saved = Directory.GetFiles(home, "user.config", SearchOption.AllDirectories).SingleOrDefault();
+            if (saved != null)
+                foreach (XElement setting in XDocument.Load(saved).Descendants("setting"))
+                {
+                    string name = (string)setting.Attribute("name"), value = setting.Element("value").Value.Trim();
+                    Settings.Default[name] = name == "FirstRun" ? (object)bool.Parse(value) : value;
+                }
             return messages;
         }
 

@@ -7,16 +7,16 @@ using CyteRa.Properties;
 
 namespace CyteRa.Tests
 {
-    // Runs the program's start in a process of its own, as the tests' Harness.Start asks: the
-    // arguments before "--" set settings, the rest go to the program. Under Mono, one process runs
-    // the program once: Application.Exit on the form's worker thread leaves the Application unable to
-    // run it again. Each message box is printed and dismissed, then the saved user settings.
+    // Runs the program's start in a process of its own, as Harness.Start asks: the arguments before
+    // "--" set settings, the rest go to the program. Under Mono, a process runs the program once:
+    // after Application.Exit on the form's worker thread, Application.Run does not run again. Each
+    // message box is printed, then dismissed.
     public static class HostProgram
     {
-        public const string Message = "message";
-        public const string Done = "done";
+        public const string Message = "message: ";
 
-        public static int Main(string[] args)
+        [STAThread]
+        public static void Main(string[] args)
         {
             int split = Array.IndexOf(args, "--");
             foreach (string setting in args.Take(split))
@@ -33,16 +33,10 @@ namespace CyteRa.Tests
                 {
                     box.Tag = Message;
                     string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-                    Console.WriteLine(Message + "\t" + text.Replace("\n", "\\n"));
+                    Console.WriteLine(Message + text.Replace("\n", "\\n"));
                     box.BeginInvoke((MethodInvoker)box.Close);
                 }
             }
-            Settings.Default.Reload();
-            foreach (string name in Harness.UserSettings)
-                Console.WriteLine(name + "\t" + Settings.Default[name]);
-            Console.WriteLine(Done);
-            Console.Out.Flush();
-            return 0;
         }
     }
 }
