@@ -5,7 +5,8 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 www=${WWW:-${TMPDIR:-/tmp}/updater-server}
-if python3 -c "import socket; socket.create_connection(('127.0.0.1', 8765), 1)" 2>/dev/null; then
+listening() { python3 -c "import socket; socket.create_connection(('127.0.0.1', 8765), 1)" 2>/dev/null; }
+if listening; then
     exit 0
 fi
 rm -rf "$www" "$www.build"
@@ -19,6 +20,6 @@ for dir in "$www.build"/updates/*/; do
     (cd "$www.build/updates" && python3 -m zipfile -c "$www/updates/$name.zip" "$name")
 done
 nohup python3 -m http.server --bind 127.0.0.1 8765 --directory "$www" >"$www.log" 2>&1 &
-until python3 -c "import socket; socket.create_connection(('127.0.0.1', 8765), 1)" 2>/dev/null; do
+until listening; do
     sleep 0.2
 done
