@@ -63,11 +63,13 @@ namespace CyteRa
         {
             try
             {
-                WebClient WBC = new WebClient();
-                // This sets the process-wide protocol for all later HttpWebRequest/WebClient
-                // calls, not just this download, and must run before DownloadFile to take effect.
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                WBC.DownloadFile(url, filename);
+                using (WebClient WBC = new WebClient())
+                {
+                    // This sets the process-wide protocol for all later HttpWebRequest/WebClient
+                    // calls, not just this download, and must run before DownloadFile to take effect.
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                    WBC.DownloadFile(url, filename);
+                }
             }
             catch (WebException e)
             {

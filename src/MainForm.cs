@@ -233,6 +233,11 @@ namespace CyteRa
                             this.Invoke((MethodInvoker)(() => this.StatusLabel.Text = ide.Message));
                             status = WorkerStatus.InvalidData;
                         }
+                        catch (IOException ioe)
+                        {
+                            this.Invoke((MethodInvoker)(() => this.StatusLabel.Text = ioe.Message));
+                            status = WorkerStatus.ExtractFail;
+                        }
                     }
                     else
                     {
@@ -702,6 +707,7 @@ namespace CyteRa
                                             {
                                                 this.Invoke((MethodInvoker)(() => this.StatusLabel.Text = e.Message));
                                                 OnCompletedThreadEvent(WorkerStatus.ExtractFail);
+                                                return;
                                             }
                                         }
                                     }
@@ -724,7 +730,7 @@ namespace CyteRa
                                         {
                                             this.Invoke((MethodInvoker)(() => this.StatusLabel.Text = e.Message));
                                             status = WorkerStatus.UpdateFileFail;
-                                            MessageBox.Show("Fail", currentjson, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                            MessageBox.Show(currentjson, "Fail", MessageBoxButtons.OK, MessageBoxIcon.Error);
                                         }
                                     }
                                 }

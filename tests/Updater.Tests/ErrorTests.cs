@@ -31,6 +31,20 @@ namespace CyteRa.Tests
         }
 
         [Fact]
+        public void FirstRunIntoAFolderThatHoldsThePackagesFilesShowsTheUnpackError()
+        {
+            string package = NewFolder();
+            WriteInstallation(package);
+            Zip(package, Path.Combine(Root, Settings.Default.UrlInitialInstallation, Settings.Default.ZipInitialInstallation), false);
+            WriteInstallation(Installation);
+            Settings.Default.FirstRun = true;
+
+            Assert.Equal(new[] { Resources.EXTRACTZIP_FAIL }, Start(Installation));
+
+            Assert.True(Settings.Default.FirstRun);
+        }
+
+        [Fact]
         public void PackageWithoutTheLauncherStructureClearsTheInstallationFolder()
         {
             string package = NewFolder();
