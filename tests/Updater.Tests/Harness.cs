@@ -107,12 +107,19 @@ namespace CyteRa.Tests
                 {
                     if (e.Data != null && e.Data.StartsWith(HostProgram.Message))
                         lock (messages) messages.Add(e.Data.Substring(HostProgram.Message.Length).Replace("\\n", "\n"));
+                    else
+                        lock (errors) errors.AppendLine(e.Data);
                 };
                 host.ErrorDataReceived += (sender, e) => { lock (errors) errors.AppendLine(e.Data); };
                 host.Start();
                 host.BeginOutputReadLine();
                 host.BeginErrorReadLine();
-                Assert.True(host.WaitForExit(60000), "the program did not exit: " + string.Join(", ", messages));
+                if (!host.WaitForExit(60000))
+                {
+                    // Mono's report of that abort (below), on its output, can hang: end it.
+                    lock (errors) Assert.True(errors.ToString().Contains("Native Crash Reporting"), "the program did not exit: " + string.Join(", ", messages));
+                    host.Kill();
+                }
                 host.WaitForExit();
             }
             // Under Mono, the program may abort in libgdiplus as its worker thread closes the form;
