@@ -27,7 +27,7 @@ namespace CyteRa
         private bool bInitialInstall;
         private bool bStarted;
         private Thread workerThread = null;
-        public MainForm(System.Boolean InitialInstall)
+        public MainForm(bool InitialInstall)
         {
             InitializeComponent();
 
